@@ -29,6 +29,7 @@ public sealed class LoginClientTests
         Assert.False(sent.GetProperty("trust_this_computer").GetBoolean());
 
         Assert.Equal(LoginResultCode.LoginSuccess, result.Code);
+        Assert.Equal("Login successful.", result.Message);
         Assert.Equal(42u, result.AccountId);
         Assert.Equal(new byte[] { 1, 2, 255 }, result.SessionHash);
         Assert.Equal("tt", result.TrustToken);
@@ -61,6 +62,7 @@ public sealed class LoginClientTests
         Assert.Equal("new", sent.GetProperty("new_password").GetString());
         Assert.False(sent.TryGetProperty("trust_this_computer", out _));
         Assert.Equal(LoginResultCode.PasswordChanged, result.Code);
+        Assert.Equal("Password changed successfully.", result.Message);
     }
 
     [Theory]
