@@ -29,7 +29,7 @@ public sealed class WebServer(Accounts accounts, int port)
         string reply;
         if (ctx.Request.HttpMethod == "GET" && Files.Contains(path))
         {
-            // Read on every request, so an edited file answers at once.
+            // The build copies stubs/data beside the program, so an edit there shows after a restart.
             reply = await File.ReadAllTextAsync(Path.Combine(AppContext.BaseDirectory, "data", path + ".json"));
         }
         else if (ctx.Request.HttpMethod == "POST" && path.StartsWith("accounts/"))
