@@ -41,7 +41,10 @@ public static class VersionInfo
                 if (plus >= 0) info = info.Substring(0, plus);          // drop "+<sha>"
                 // A prerelease string like "1.4.2-beta" fails TryParse and drops to the assembly
                 // version instead.
-                if (Version.TryParse(info, out var parsed)) return parsed;
+                // A two-part "1.4" gets build 0, so Display's three fields and the update
+                // comparison with a "1.4.0" manifest both hold.
+                if (Version.TryParse(info, out var parsed))
+                    return parsed.Build < 0 ? new Version(parsed.Major, parsed.Minor, 0) : parsed;
             }
 
             if (asm.GetName().Version is { } ver)
