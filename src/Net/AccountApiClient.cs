@@ -49,7 +49,6 @@ public sealed class AccountApiClient
     private readonly string _baseUrl;
     private readonly string _token;
 
-// ===================== REGION: Constructor & Public API =====================
     public AccountApiClient(string? baseUrl = null, string? token = null)
     {
         // Trailing slashes are trimmed so that joining with "/" + path yields exactly one
@@ -80,9 +79,7 @@ public sealed class AccountApiClient
         var r = await PostAsync("resend-verification-api", new { username, password }, ct);
         return new ResendResult(r.Ok, r.EmailVerified, r.Sent, r.Message ?? "", r.Error);
     }
-// ====================== END REGION: Constructor & Public API ======================
 
-// ===================== REGION: HTTP & JSON Helpers =====================
     private async Task<ApiResponse> PostAsync(string path, object payload, CancellationToken ct)
     {
         try
@@ -115,5 +112,4 @@ public sealed class AccountApiClient
         try { return JsonSerializer.Deserialize<ApiResponse>(body, JsonOpts); }
         catch { return null; }
     }
-// ====================== END REGION: HTTP & JSON Helpers ======================
 }
