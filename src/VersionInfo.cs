@@ -37,7 +37,7 @@ public static class VersionInfo
             if (!string.IsNullOrWhiteSpace(info))
             {
                 // Only the part before the first '+' is kept, so "1.4.2+abc123" parses as 1.4.2.
-                int plus = info!.IndexOf('+');
+                int plus = info.IndexOf('+');
                 if (plus >= 0) info = info.Substring(0, plus);          // drop "+<sha>"
                 // A prerelease string like "1.4.2-beta" fails TryParse and drops to the assembly
                 // version instead.

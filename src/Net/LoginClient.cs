@@ -148,7 +148,7 @@ public sealed class LoginClient
         {
             case LoginResultCode.LoginSuccess:
                 // A missing account id becomes zero rather than failing the login.
-                var accountId = (uint)(root.TryGetProperty("account_id", out var ai) ? ai.GetUInt32() : 0);
+                var accountId = root.TryGetProperty("account_id", out var ai) ? ai.GetUInt32() : 0;
                 // Null when the key is absent or not an array, so callers must handle a successful
                 // login without a session hash.
                 var sessionHash = ReadByteArray(root, "session_hash");
