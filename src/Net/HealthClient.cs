@@ -31,7 +31,7 @@ public sealed class HealthClient
     private readonly HttpClient _http = new() { Timeout = TimeSpan.FromSeconds(8) };
 
     // A service counts as up only when its field is a bare JSON true.
-    private static bool Flag(string name, ref JsonElement root)
+    private static bool Flag(string name, JsonElement root)
     {
         // A missing field counts as down, the same as false.
         if (!root.TryGetProperty(name, out var el)) return false;
@@ -52,9 +52,9 @@ public sealed class HealthClient
             // Once the body parses as JSON, Reachable is true even if every service flag is false.
             return new HealthResult(
                 Reachable: true,
-                Login: Flag("login", ref root),
-                Search: Flag("search", ref root),
-                Game: Flag("game", ref root));
+                Login: Flag("login", root),
+                Search: Flag("search", root),
+                Game: Flag("game", root));
         }
         catch
         {
